@@ -347,8 +347,8 @@ namespace Rentanix.CalvoRio.Installer
         }
 
         /// <summary>
-        /// True only when the event existed and Set ran; a missing event or denied access returns
-        /// false, and any other exception leaves this method.
+        /// True only when the event existed and Set ran; a missing event, denied access or a
+        /// platform without named events returns false, and any other exception leaves this method.
         /// </summary>
         private static bool SignalApplicationShutdown()
         {
@@ -366,6 +366,10 @@ namespace Rentanix.CalvoRio.Installer
                 return false;
             }
             catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
+            catch (PlatformNotSupportedException)
             {
                 return false;
             }

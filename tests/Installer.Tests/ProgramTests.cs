@@ -61,6 +61,17 @@ namespace Rentanix.CalvoRio.Installer.Tests
         }
 
         [Fact]
+        public void GracefulWaitsForTheFileAndNeverKills()
+        {
+            var target = CopyOfSleep("a");
+            Assert.Equal(0, Run("graceful", target, "1000"));
+
+            var copy = Start(target, "30");
+            Assert.Equal(20, Run("graceful", target, "500"));
+            Assert.False(copy.HasExited);
+        }
+
+        [Fact]
         public void LaunchAfterParentStartsTargetInItsOwnFolderOnceParentExits()
         {
             var appFolder = Directory.CreateDirectory(Path.Combine(folder, "app")).FullName;
